@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace ZenraNor.ServerInstaller;
+
+public partial class App : Application
+{
+}
