@@ -82,6 +82,28 @@ public sealed class InstallerOrchestrator
         Action<string> progress,
         CancellationToken cancellationToken)
     {
+        var result = await RunBootstrapAsync(input, string.Empty, progress, null, cancellationToken);
+        if (result.ExitCode != 0)
+        {
+            // The secret result block is stripped from stdout before the failure message is
+            // built.
+            throw new InvalidOperationException("Serverinstallation fehlgeschlagen: " + SecretRedactor.Redact(result.Error + Environment.NewLine + ProvisioningResultParser.WithoutSecretResult(result.Output)));
+        }
+        return ProvisioningResultParser.Parse(result.Output);
+    }
+
+    /// <summary>
+    /// The install steps that every wizard revision shares: local extract and verify, staging
+    /// folder, uploads of archive and manifest, then the bootstrap with extraArguments appended.
+    /// Each stdout line of the bootstrap goes to outputLine as it arrives.
+    /// </summary>
+    internal static async Task<ProcessResult> RunBootstrapAsync(
+        InstallationInput input,
+        string extraArguments,
+        Action<string> progress,
+        Action<string>? outputLine,
+        CancellationToken cancellationToken)
+    {
         var runId = Guid.NewGuid().ToString("N");
         var remote = "/tmp/zenranor-svi-" + runId;
         var local = Path.Combine(Path.GetTempPath(), "ZenraNor", "ServerInstaller", runId);
@@ -107,17 +129,10 @@ public sealed class InstallerOrchestrator
                 $"set -eu; cd {remote}; tar -xzf zenranor-server.tar.gz deployment/server-installer/zenranor-server-bootstrap.sh; " +
                 $"chmod 700 deployment/server-installer/zenranor-server-bootstrap.sh; {sudo}deployment/server-installer/zenranor-server-bootstrap.sh " +
                 $"--bundle {remote}/zenranor-server.tar.gz --manifest {remote}/zenranor-server-manifest.json " +
-                $"--server-url-b64 {urlBase64} --display-name-b64 {displayNameBase64} --run-id {runId}";
+                $"--server-url-b64 {urlBase64} --display-name-b64 {displayNameBase64} --run-id {runId}" + extraArguments;
             progress("Server wird bereitgestellt …");
             var install = OpenSsh.CreateSsh(input.Connection, bootstrapCommand);
-            var result = await ProcessRunner.RunAsync(install, cancellationToken);
-            if (result.ExitCode != 0)
-            {
-                // The secret result block is stripped from stdout before the failure message is
-                // built.
-                throw new InvalidOperationException("Serverinstallation fehlgeschlagen: " + SecretRedactor.Redact(result.Error + Environment.NewLine + ProvisioningResultParser.WithoutSecretResult(result.Output)));
-            }
-            return ProvisioningResultParser.Parse(result.Output);
+            return await ProcessRunner.RunAsync(install, cancellationToken, outputLine);
         }
         finally
         {
