@@ -9,8 +9,8 @@ namespace ZenraNor.ServerInstaller.Services;
 /// </summary>
 public static class ProvisioningResultParser
 {
-    public const string Begin = "RESULT_BEGIN";
-    public const string End = "RESULT_END";
+    private const string Begin = "RESULT_BEGIN";
+    private const string End = "RESULT_END";
 
     public static ProvisioningResult Parse(string output)
     {
@@ -61,16 +61,22 @@ public static class ProvisioningResultParser
     /// end.
     /// </summary>
     public static string WithoutSecretResult(string output)
+        => string.Join('\n', output.Split('\n').Where(OutsideResultBlock()));
+
+    /// <summary>
+    /// Returns a filter for consecutive output lines that is true for the lines outside the result
+    /// block and false for the block and its markers.
+    /// </summary>
+    public static Func<string, bool> OutsideResultBlock()
     {
         var inside = false;
-        var kept = new List<string>();
-        foreach (var line in output.Split('\n'))
+        return line =>
         {
             if (line.Trim() == Begin) inside = true;
             else if (line.Trim() == End && inside) inside = false;
-            else if (!inside) kept.Add(line);
-        }
-        return string.Join('\n', kept);
+            else return !inside;
+            return false;
+        };
     }
 
     private static Dictionary<string, string> ReadBlock(string output)

@@ -22,15 +22,9 @@ public sealed class R2InstallerOrchestrator
     /// </summary>
     public async Task<R2ProvisioningResult> InstallAsync(R2InstallationInput input, Action<string> progress, CancellationToken cancellationToken)
     {
-        var inResult = false;
-        void OutputLine(string line)
-        {
-            if (line.Trim() == ProvisioningResultParser.Begin) inResult = true;
-            else if (line.Trim() == ProvisioningResultParser.End) inResult = false;
-            else if (!inResult) progress(line);
-        }
-
-        var result = await InstallerOrchestrator.RunBootstrapAsync(input.Base, " --region-code " + input.RegionCode, progress, OutputLine, cancellationToken);
+        var outsideResult = ProvisioningResultParser.OutsideResultBlock();
+        var result = await InstallerOrchestrator.RunBootstrapAsync(input.Base, " --region-code " + input.RegionCode, progress,
+            line => { if (outsideResult(line)) progress(line); }, cancellationToken);
         if (result.ExitCode != 0)
         {
             throw new InvalidOperationException("Serverinstallation fehlgeschlagen: " + InstallationFailureFormatter.Summarize(result.Error, ProvisioningResultParser.WithoutSecretResult(result.Output)));
