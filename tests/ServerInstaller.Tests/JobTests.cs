@@ -68,14 +68,22 @@ public sealed class JobTests(SshServerFixture ssh)
     {
         var orchestrator = new R2InstallerOrchestrator();
 
-        var preflight = await orchestrator.PreflightAsync(Connection(), CancellationToken.None);
+        if (SshServerFixture.Run("uname", "-m").Trim() == "x86_64")
+        {
+            var preflight = await orchestrator.PreflightAsync(Connection(), CancellationToken.None);
 
-        var memory = File.ReadLines("/proc/meminfo").First(line => line.StartsWith("MemTotal:")).Split(' ', StringSplitOptions.RemoveEmptyEntries)[1];
-        Assert.Equal(SshServerFixture.Run("hostname").Trim(), preflight.Hostname);
-        Assert.Equal(("debian", "12", "x86_64"), (preflight.OsId, preflight.OsVersion, preflight.Architecture));
-        Assert.Equal(long.Parse(memory), preflight.TotalMemoryKilobytes);
-        Assert.StartsWith("uid=", preflight.UserIdentity);
-        Assert.False(preflight.ZenraNorRootPresent);
+            var memory = File.ReadLines("/proc/meminfo").First(line => line.StartsWith("MemTotal:")).Split(' ', StringSplitOptions.RemoveEmptyEntries)[1];
+            Assert.Equal(SshServerFixture.Run("hostname").Trim(), preflight.Hostname);
+            Assert.Equal(("debian", "12", "x86_64"), (preflight.OsId, preflight.OsVersion, preflight.Architecture));
+            Assert.Equal(long.Parse(memory), preflight.TotalMemoryKilobytes);
+            Assert.StartsWith("uid=", preflight.UserIdentity);
+            Assert.False(preflight.ZenraNorRootPresent);
+        }
+        else
+        {
+            var refusal = await Assert.ThrowsAsync<NotSupportedException>(() => orchestrator.PreflightAsync(Connection(), CancellationToken.None));
+            Assert.Equal("Dieser Server wird von SVI-01 nicht unterstützt. Erforderlich ist Debian 12 x86_64.", refusal.Message);
+        }
 
         var failure = await Assert.ThrowsAsync<InvalidOperationException>(() => orchestrator.PreflightAsync(Connection(EmptyKnownHosts()), CancellationToken.None));
         Assert.StartsWith("SSH-Verbindungsprüfung fehlgeschlagen", failure.Message);
