@@ -104,7 +104,7 @@ public static class HostIdentityService
             ("-o", "KexAlgorithms=curve25519-sha256,ecdh-sha2-nistp256,diffie-hellman-group14-sha256"),
             ("-o", "HostKeyAlgorithms=ssh-ed25519,ecdsa-sha2-nistp256,rsa-sha2-512,rsa-sha2-256"),
             ("-o", "StrictHostKeyChecking=accept-new"),
-            ("-o", "UserKnownHostsFile=" + temporaryKnownHosts),
+            ("-o", "UserKnownHostsFile=\"" + temporaryKnownHosts + "\""),
             ("-o", "GlobalKnownHostsFile=NUL"),
             ("-o", "HashKnownHosts=no"),
             ("-o", "BatchMode=yes"),

@@ -35,7 +35,8 @@ public static class OpenSsh
 
     private static ProcessStartInfo Base(string executable, ConnectionInput value, string portOption)
     {
-        // ssh is pointed at a staged copy of the key, not at the path the user chose.
+        // ssh is pointed at a staged copy of the key, not at the path the user chose. The
+        // known_hosts path is quoted because ssh splits that option's value on whitespace.
         var stagedKey = PrivateKeyStagingService.GetOrCreate(value.PrivateKeyPath);
         return new ProcessStartInfo(executable)
         {
@@ -44,7 +45,7 @@ public static class OpenSsh
             UseShellExecute = false,
             CreateNoWindow = true,
             ArgumentList = { "-i", stagedKey, portOption, value.Port.ToString(System.Globalization.CultureInfo.InvariantCulture),
-                "-o", "IdentitiesOnly=yes", "-o", "StrictHostKeyChecking=yes", "-o", "UserKnownHostsFile=" + value.KnownHostsPath, "-o", "BatchMode=yes", "-o", "ConnectTimeout=10" }
+                "-o", "IdentitiesOnly=yes", "-o", "StrictHostKeyChecking=yes", "-o", "UserKnownHostsFile=\"" + value.KnownHostsPath + "\"", "-o", "BatchMode=yes", "-o", "ConnectTimeout=10" }
         };
     }
 

@@ -34,6 +34,12 @@ public sealed class JobTests(SshServerFixture ssh)
         var keygen = SshServerFixture.Run("ssh-keygen", "-lf", ssh.HostKeyPath + ".pub").Split(' ');
         Assert.Equal("ssh-ed25519", identity.Algorithm);
         Assert.Equal(keygen[1], identity.Fingerprint);
+
+        // The fallback probe writes the key into a known_hosts file whose path may hold a space.
+        var probeKnownHosts = Path.Combine(ssh.Folder, "probe folder", "known_hosts");
+        Directory.CreateDirectory(Path.GetDirectoryName(probeKnownHosts)!);
+        await ProcessRunner.RunAsync(HostIdentityService.CreateCompatibleProbe("127.0.0.1", ssh.Port, probeKnownHosts), CancellationToken.None);
+        Assert.Equal(identity.Fingerprint, HostIdentityService.Parse(File.ReadAllText(probeKnownHosts).Trim()).Fingerprint);
     }
 
     [Fact]

@@ -8,7 +8,7 @@ namespace ZenraNor.ServerInstaller.Tests;
 /// <summary>
 /// Runs Debian's sshd on 127.0.0.1 at a free port for the current user, with its own host key,
 /// client key and config in a temp folder; the installer's known_hosts is written under a temp
-/// XDG_DATA_HOME and trusts that host key.
+/// XDG_DATA_HOME whose name holds a space, as a Windows profile folder may, and trusts that host key.
 /// </summary>
 public sealed class SshServerFixture : IDisposable
 {
@@ -23,8 +23,10 @@ public sealed class SshServerFixture : IDisposable
 
     public SshServerFixture()
     {
-        Directory.CreateDirectory(Folder);
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Folder, "data"));
+        // .NET maps LocalApplicationData to XDG_DATA_HOME only once that folder exists.
+        var dataHome = Path.Combine(Folder, "local data");
+        Directory.CreateDirectory(dataHome);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", dataHome);
         Run("ssh-keygen", "-q", "-t", "ed25519", "-N", "", "-f", HostKeyPath);
         Run("ssh-keygen", "-q", "-t", "ed25519", "-N", "", "-f", PrivateKeyPath);
         File.Copy(PrivateKeyPath + ".pub", Path.Combine(Folder, "authorized_keys"));
