@@ -142,7 +142,8 @@ public partial class R3Window : WPF.Window
     private async void Dns_Click(object s, WPF.RoutedEventArgs e) => await Guard(async () => { string? error = await CheckDnsAsync(); DnsText.Text = error ?? "✓ DNS zeigt auf den Zielserver."; SetStatus(DnsText.Text, error is not null); });
     private async void Install_Click(object s, WPF.RoutedEventArgs e) => await Guard(async () =>
     {
-        if (_preflight is null) throw new InvalidOperationException("Preflight fehlt.");
+        // Step 1 can be edited after the preflight; a preflight of other connection data counts as missing.
+        if (_preflight is null || _connection != Connection()) throw new InvalidOperationException("Preflight fehlt.");
         // DNS is checked again at install time because the URL box can change after the step 3
         // check. Installing against a stale result is refused.
         string? dnsBlocker = await CheckDnsAsync();
