@@ -34,10 +34,10 @@ public static class HostIdentityService
 
         // Only the first usable key line is taken, so the algorithm order passed to -t decides
         // which key the user is asked to confirm.
-        var output = FirstKey(scan.Output);
-        if (output is not null)
+        var keyLine = FirstKey(scan.Output);
+        if (keyLine is not null)
         {
-            return Parse(output);
+            return Parse(keyLine);
         }
 
         return await FetchWithCompatibleSshAsync(host, port, token, scan.Error);
@@ -67,18 +67,18 @@ public static class HostIdentityService
             var probe = CreateCompatibleProbe(host, port, temporary);
             var result = await ProcessRunner.RunAsync(probe, token);
 
-            var output = File.Exists(temporary)
+            var keyLine = File.Exists(temporary)
                 ? FirstKey(await File.ReadAllTextAsync(temporary, token))
                 : null;
 
-            if (output is null)
+            if (keyLine is null)
             {
                 throw new InvalidOperationException(
                     "Die SSH-Hostidentität konnte nicht abgerufen werden. Der Server muss SSH auf dem angegebenen Port anbieten. Details: "
                     + SecretRedactor.Redact(scanError + Environment.NewLine + result.Error));
             }
 
-            return Parse(output);
+            return Parse(keyLine);
         }
         finally
         {
@@ -137,10 +137,10 @@ public static class HostIdentityService
             throw new InvalidDataException("Ungültige known_hosts-Zeile.");
         }
 
-        byte[] der;
+        byte[] keyBlob;
         try
         {
-            der = Convert.FromBase64String(parts[2]);
+            keyBlob = Convert.FromBase64String(parts[2]);
         }
         catch (FormatException ex)
         {
@@ -149,7 +149,7 @@ public static class HostIdentityService
 
         // The hash covers the decoded key blob, not the base64 text, and trailing '=' padding is
         // trimmed to match the fingerprint format SSH prints.
-        var digest = Convert.ToBase64String(SHA256.HashData(der)).TrimEnd('=');
+        var digest = Convert.ToBase64String(SHA256.HashData(keyBlob)).TrimEnd('=');
         return new HostIdentity(parts[1], "SHA256:" + digest, line);
     }
 
