@@ -31,30 +31,30 @@ public sealed class InstallerOrchestrator
         // make ToDictionary throw.
         var values = result.Output.Split('\n', StringSplitOptions.RemoveEmptyEntries)
             .Select(x => x.Split('=', 2)).Where(x => x.Length == 2).ToDictionary(x => x[0], x => x[1]);
-        var value = new PreflightResult(
+        var preflight = new PreflightResult(
             values["HOST"], values["ID"], values["ARCH"], values["OS"], values["OSVER"],
             long.Parse(values["DISK"], CultureInfo.InvariantCulture), long.Parse(values["RAM"], CultureInfo.InvariantCulture),
             values["DOCKER"] == "1", values["COMPOSE"] == "1", values["CADDY"] == "1", values["ZENRANOR"] == "1",
             SecretRedactor.Redact(result.Output));
-        if (value.OsId != "debian" || value.OsVersion != "12" || value.Architecture != "x86_64")
+        if (preflight.OsId != "debian" || preflight.OsVersion != "12" || preflight.Architecture != "x86_64")
         {
             throw new NotSupportedException("Dieser Server wird von SVI-01 nicht unterstützt. Erforderlich ist Debian 12 x86_64.");
         }
         // 15 GiB in KiB: 15 * 1024 * 1024 = 15728640, since df and meminfo report in KiB.
-        if (value.AvailableKilobytes < 15L * 1024 * 1024)
+        if (preflight.AvailableKilobytes < 15L * 1024 * 1024)
         {
             throw new InvalidOperationException("Nicht genügend Speicherplatz. Mindestens 15 GiB frei erforderlich.");
         }
         // 4 GiB is 4194304 KiB.
-        if (value.TotalMemoryKilobytes < 4L * 1024 * 1024)
+        if (preflight.TotalMemoryKilobytes < 4L * 1024 * 1024)
         {
             throw new InvalidOperationException("Nicht genügend Arbeitsspeicher. Mindestens 4 GiB erforderlich.");
         }
-        if (value.ZenraNorRootPresent)
+        if (preflight.ZenraNorRootPresent)
         {
             throw new InvalidOperationException("Auf diesem Server wurde bereits eine ZenraNor-Installation erkannt. SVI-01 führt keine Fresh Installation durch.");
         }
-        return value;
+        return preflight;
     }
 
     /// <summary>

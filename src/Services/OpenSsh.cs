@@ -13,11 +13,11 @@ public static class OpenSsh
         return File.Exists(path) ? path : throw new FileNotFoundException("Windows OpenSSH Client ist nicht installiert (" + name + " fehlt).", path);
     }
 
-    public static ProcessStartInfo CreateSsh(ConnectionInput value, params string[] remoteArguments)
+    public static ProcessStartInfo CreateSsh(ConnectionInput connection, params string[] remoteArguments)
     {
         // ssh takes the port with -p, scp with -P.
-        var psi = Base(RequireExecutable("ssh.exe"), value, "-p");
-        psi.ArgumentList.Add($"{value.User}@{value.Host}");
+        var psi = Base(RequireExecutable("ssh.exe"), connection, "-p");
+        psi.ArgumentList.Add($"{connection.User}@{connection.Host}");
         foreach (var argument in remoteArguments)
         {
             psi.ArgumentList.Add(argument);
@@ -25,27 +25,27 @@ public static class OpenSsh
         return psi;
     }
 
-    public static ProcessStartInfo CreateScp(ConnectionInput value, string localPath, string remotePath)
+    public static ProcessStartInfo CreateScp(ConnectionInput connection, string localPath, string remotePath)
     {
-        var psi = Base(RequireExecutable("scp.exe"), value, "-P");
+        var psi = Base(RequireExecutable("scp.exe"), connection, "-P");
         psi.ArgumentList.Add(localPath);
-        psi.ArgumentList.Add($"{value.User}@{value.Host}:{remotePath}");
+        psi.ArgumentList.Add($"{connection.User}@{connection.Host}:{remotePath}");
         return psi;
     }
 
-    private static ProcessStartInfo Base(string executable, ConnectionInput value, string portOption)
+    private static ProcessStartInfo Base(string executable, ConnectionInput connection, string portOption)
     {
         // ssh is pointed at a staged copy of the key, not at the path the user chose. The
         // known_hosts path is quoted because ssh splits that option's value on whitespace.
-        var stagedKey = PrivateKeyStagingService.GetOrCreate(value.PrivateKeyPath);
+        var stagedKey = PrivateKeyStagingService.GetOrCreate(connection.PrivateKeyPath);
         return new ProcessStartInfo(executable)
         {
             RedirectStandardOutput = true,
             RedirectStandardError = true,
             UseShellExecute = false,
             CreateNoWindow = true,
-            ArgumentList = { "-i", stagedKey, portOption, value.Port.ToString(System.Globalization.CultureInfo.InvariantCulture),
-                "-o", "IdentitiesOnly=yes", "-o", "StrictHostKeyChecking=yes", "-o", "UserKnownHostsFile=\"" + value.KnownHostsPath + "\"", "-o", "BatchMode=yes", "-o", "ConnectTimeout=10" }
+            ArgumentList = { "-i", stagedKey, portOption, connection.Port.ToString(System.Globalization.CultureInfo.InvariantCulture),
+                "-o", "IdentitiesOnly=yes", "-o", "StrictHostKeyChecking=yes", "-o", "UserKnownHostsFile=\"" + connection.KnownHostsPath + "\"", "-o", "BatchMode=yes", "-o", "ConnectTimeout=10" }
         };
     }
 
