@@ -171,7 +171,7 @@ public partial class R3Window : WPF.Window
         // Step 7 is reached only after a successful install. Back, Nav and ValidateStep all refuse
         // to leave it, so the handoff page cannot be reopened with stale inputs.
         _step = _maxStep = 7; ShowStep();
-        var report = new R2HandoffReport(_result.ServerUrl, _result.ServerInstanceId, _result.MigrationHead, _result.Discovery, _result.ReleaseSha256, _result.ReleaseVersion, _result.SourceSnapshotSha256, _result.FreshState, _result.MediaPortalFresh, "DE", _result.RegionCode, "Europe/Berlin", "UNSIGNED DEVELOPMENT BUILD");
+        var report = new R2HandoffReport(_result.ServerUrl, _result.ServerInstanceId, _result.MigrationHead, _result.Discovery, _result.ReleaseSha256, _result.ReleaseVersion, _result.SourceSnapshotSha256, _result.FreshState, _result.MediaPortalFresh, R2Configuration.Country, _result.RegionCode, R2Configuration.TimeZone, "UNSIGNED DEVELOPMENT BUILD");
         HandoffText.Text = JsonSerializer.Serialize(report, new JsonSerializerOptions { WriteIndented = true });
         HandoffDeviceCode.Text = _result.DeviceCode;
         HandoffBootstrapCode.Text = _result.BootstrapCode;
