@@ -116,7 +116,7 @@ public partial class MainWindow : Window
             CreatedAt = DateTimeOffset.UtcNow,
             _connection.Host,
             _result.ServerUrl,
-            InstallerVersion = FileVersionInfo(),
+            InstallerVersion = InstallerVersion(),
             _result.ServerInstanceId,
             _result.Os,
             InstallPath = "/opt/zenranor",
@@ -133,7 +133,7 @@ public partial class MainWindow : Window
         File.WriteAllText(dialog.FileName, JsonSerializer.Serialize(report, new JsonSerializerOptions { WriteIndented = true }));
     }
 
-    private static string FileVersionInfo() =>
+    private static string InstallerVersion() =>
         typeof(MainWindow).Assembly.GetName().Version?.ToString() ?? "unknown";
 
     private async Task Guard(Func<Task> action)

@@ -57,5 +57,5 @@ public partial class R2Window : Window
  /// operation shows "Abgebrochen."; any other error message is passed through SecretRedactor before
  /// it reaches the status line.
  /// </summary>
- private async Task Guard(Func<Task> a){try{StatusText.Text="Bitte warten …";await a();}catch(OperationCanceledException){StatusText.Text="Abgebrochen.";}catch(Exception ex){StatusText.Text=SecretRedactor.Redact(ex.Message);}}
+ private async Task Guard(Func<Task> action){try{StatusText.Text="Bitte warten …";await action();}catch(OperationCanceledException){StatusText.Text="Abgebrochen.";}catch(Exception ex){StatusText.Text=SecretRedactor.Redact(ex.Message);}}
 }

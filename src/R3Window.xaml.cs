@@ -327,7 +327,7 @@ public partial class R3Window : WPF.Window
     /// ValidateStep throws for an incomplete step and blocks advancing. _maxStep records the
     /// furthest step reached, which limits sidebar navigation.
     /// </summary>
-    private void Next_Click(object s, WPF.RoutedEventArgs e) { try { ValidateStep(); if (_step < 7) { _step += 1; _maxStep = Math.Max(_maxStep, _step); ShowStep(); } } catch (Exception x) { SetStatus(SecretRedactor.Redact(x.Message)); } }
+    private void Next_Click(object s, WPF.RoutedEventArgs e) { try { ValidateStep(); if (_step < 7) { _step += 1; _maxStep = Math.Max(_maxStep, _step); ShowStep(); } } catch (Exception exception) { SetStatus(SecretRedactor.Redact(exception.Message)); } }
     private void Close_Click(object s, WPF.RoutedEventArgs e) => Close();
     private void Back_Click(object s, WPF.RoutedEventArgs e) { if (_step is > 1 and < 7) { _step -= 1; ShowStep(); } }
     private void Nav_Click(object s, WPF.RoutedEventArgs e)
@@ -368,5 +368,5 @@ public partial class R3Window : WPF.Window
     /// Cancellation is shown but not logged. Other errors are redacted first, then shown and
     /// appended to the progress log.
     /// </summary>
-    private async Task Guard(Func<Task> action) { try { SetStatus("Bitte warten …", false); await action(); } catch (OperationCanceledException) { SetStatus("Vorgang abgebrochen."); } catch (Exception x) { string message = SecretRedactor.Redact(x.Message); SetStatus(message); ReportInstallProgress("FEHLER: " + message); } }
+    private async Task Guard(Func<Task> action) { try { SetStatus("Bitte warten …", false); await action(); } catch (OperationCanceledException) { SetStatus("Vorgang abgebrochen."); } catch (Exception exception) { string message = SecretRedactor.Redact(exception.Message); SetStatus(message); ReportInstallProgress("FEHLER: " + message); } }
 }
