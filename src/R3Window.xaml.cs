@@ -187,8 +187,8 @@ public partial class R3Window : WPF.Window
     }
     private void ReportInstallProgress(string message)
     {
-        // The raw message is logged before redaction and before the empty check, so blank or fully
-        // redacted lines still appear in the log.
+        // The log takes the raw message and redacts it itself; the empty check below is only for
+        // the display.
         _installationLog.Append(message);
         string redacted = SecretRedactor.Redact(message).Trim();
         if (string.IsNullOrWhiteSpace(redacted))
